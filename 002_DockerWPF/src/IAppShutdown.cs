@@ -1,0 +1,10 @@
+namespace Docker.WPF
+{
+    /// <summary>
+    /// Single entry point for ending the application.
+    /// </summary>
+    public interface IAppShutdown
+    {
+        void Shutdown();
+    }
+}

@@ -1,0 +1,10 @@
+namespace Docker.WPF
+{
+    public interface ISettings
+    {
+        /// <summary>
+        /// An empty panel name means no specific panel is requested.
+        /// </summary>
+        void Open(string defaultPanelName = "");
+    }
+}

@@ -1,0 +1,13 @@
+using Docker.Core.di;
+
+namespace Docker.WPF
+{
+    /// <summary>
+    /// Bound to the welcome window through the dependency injection attribute.
+    /// </summary>
+    [ImplementedBy(typeof(WelcomeWindow))]
+    public interface IWelcomeShower
+    {
+        void Show(ISettings settings);
+    }
+}

@@ -1,0 +1,22 @@
+using System.Web.Http;
+
+namespace Docker.Backend.HttpAPI
+{
+    [RoutePrefix("dns")]
+    public class DnsController : ApiController
+    {
+        private readonly IDnsUpdater _updater;
+
+        public DnsController(IDnsUpdater updater)
+        {
+            _updater = updater;
+        }
+
+        [Route("refresh-hosts")]
+        [HttpPost]
+        public void RefreshHosts()
+        {
+            _updater.UpdateHosts();
+        }
+    }
+}

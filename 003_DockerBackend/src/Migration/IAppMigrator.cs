@@ -1,0 +1,13 @@
+using Docker.Core.di;
+
+namespace Docker.Backend.Migration
+{
+    /// <summary>
+    /// Binds the interface to AppMigrator for the dependency container.
+    /// </summary>
+    [ImplementedBy(typeof(AppMigrator))]
+    public interface IAppMigrator
+    {
+        void Migrate();
+    }
+}
