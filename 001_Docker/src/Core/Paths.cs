@@ -1,0 +1,36 @@
+using System;
+using System.IO;
+
+namespace Docker.Core
+{
+    /// <summary>
+    /// Folders and files of the installed program (the folder of the running executable) and of
+    /// the machine-wide application data (%ProgramData%).
+    /// </summary>
+    public static class Paths
+    {
+        public static string InstallationFolder => AppDomain.CurrentDomain.BaseDirectory;
+
+        public static string ResourcesPath => Path.Combine(InstallationFolder, "resources");
+
+        public static string BinSymlinkFolder => Path.Combine(ResourcesPath, "bin");
+
+        public static string DockerWincred => Path.Combine(ResourcesPath, "bin", "docker-credential-wincred.exe");
+
+        public static string ProgramData =>
+            Environment.GetEnvironmentVariable("ProgramData") ?? Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+
+        public static string CommonApplicationData => EnsureDirectoryIsCreated(Path.Combine(ProgramData, "DockerDesktop"));
+
+        public static string FullPath(string folder, string file)
+        {
+            return Path.GetFullPath(Path.Combine(folder, file));
+        }
+
+        public static string EnsureDirectoryIsCreated(string folder)
+        {
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+    }
+}
