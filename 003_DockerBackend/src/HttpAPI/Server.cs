@@ -1,7 +1,5 @@
 using Docker.Core;
-using Docker.Core.Logging;
 
-using Microsoft.Owin.Hosting;
 using Microsoft.Owin.Logging;
 using Newtonsoft.Json.Serialization;
 using Owin;
@@ -13,7 +11,6 @@ using System.Security.Principal;
 using System.Web.Http;
 using System.Web.Http.Dispatcher;
 using System.Web.Http.ExceptionHandling;
-using HttpOverStream;
 using HttpOverStream.NamedPipe;
 using HttpOverStream.Server.Owin;
 using HttpOverStream.Logging;
@@ -33,7 +30,7 @@ namespace Docker.Backend.HttpAPI
             var pipeSecurity = new PipeSecurity();
             var adminDac = new PipeAccessRule(dockerUsersGroup.Sid, PipeAccessRights.FullControl, AccessControlType.Allow);
             pipeSecurity.AddAccessRule(adminDac);
-            var systemDac = new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow);
+            var systemDac = new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, AccessControlType.Allow);
             pipeSecurity.AddAccessRule(systemDac);
             var serverImpl = new NamedPipeListener(pipeName, null, pipeSecurity);
             return CustomListenerHost.Start(startup, serverImpl);

@@ -38,13 +38,21 @@ namespace Docker.Core.Di
                 }
                 else
                 {
-                    var constructor = type.GetConstructors().OrderByDescending(c => c.GetParameters().Length).First();
-                    instance = constructor.Invoke(constructor.GetParameters().Select(p => Resolve(p.ParameterType)).ToArray());
+                    instance = Build(type);
                 }
 
                 _instances[type] = instance;
                 return instance;
             }
+        }
+
+        /// <summary>
+        /// A new instance of the class, its constructor's parameters resolved by the container.
+        /// </summary>
+        public object Build(Type type)
+        {
+            var constructor = type.GetConstructors().OrderByDescending(c => c.GetParameters().Length).First();
+            return constructor.Invoke(constructor.GetParameters().Select(p => Resolve(p.ParameterType)).ToArray());
         }
     }
 }

@@ -1,0 +1,13 @@
+namespace Docker.Core.BackendAPI
+{
+    public class VersionModel
+    {
+        public string Version { get; set; }
+        public string BuildNumber { get; set; }
+
+        public static VersionModel FromVersion(IVersion version)
+        {
+            return new VersionModel { Version = version.Version, BuildNumber = version.BuildNumber };
+        }
+    }
+}

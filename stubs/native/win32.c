@@ -1,0 +1,49 @@
+/* Stand-in for the Windows DLLs that the project P/Invokes (advapi32, Kernel32, userenv), built
+ * by .ci/run as one shared library that Mono loads under each DLL's name. Only the entry points
+ * that the jobs reach, each doing the real work on this machine. Strings come in as UTF-16. */
+#include <errno.h>
+#include <grp.h>
+#include <stdint.h>
+#include <string.h>
+
+#define ERROR_NONE_MAPPED 1332
+#define ERROR_INSUFFICIENT_BUFFER 122
+
+static void narrow(const uint16_t *in, char *out, size_t size)
+{
+    size_t i = 0;
+    for (; in && in[i] && i + 1 < size; i++)
+        out[i] = (char)in[i];
+    out[i] = 0;
+}
+
+/* advapi32: a local group's SID, as S-1-22-2-<gid> (the SID of a Unix group). */
+int LookupAccountNameW(const uint16_t *system, const uint16_t *account, uint8_t *sid, uint32_t *sidSize,
+                       uint16_t *domain, uint32_t *domainSize, int *use)
+{
+    char name[256];
+    struct group *group;
+    narrow(account, name, sizeof name);
+    group = getgrnam(name);
+    if (!group) {
+        errno = ERROR_NONE_MAPPED;
+        return 0;
+    }
+    if (*sidSize < 16) {
+        *sidSize = 16;
+        errno = ERROR_INSUFFICIENT_BUFFER;
+        return 0;
+    }
+    memset(sid, 0, 16);
+    sid[0] = 1;                /* revision */
+    sid[1] = 2;                /* sub-authorities */
+    sid[7] = 22;               /* authority 22: Unix users and groups */
+    sid[8] = 2;                /* 2: group */
+    memcpy(sid + 12, &group->gr_gid, 4);
+    *sidSize = 16;
+    if (domain && *domainSize > 0)
+        domain[0] = 0;
+    *domainSize = 0;
+    *use = 2; /* SidTypeGroup */
+    return 1;
+}
