@@ -22,9 +22,15 @@ namespace Docker.Tests.Backend
 
         public BackendService()
         {
+            Environment.SetEnvironmentVariable("ProgramData", NewFolder());
             var programs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/programs"));
             Environment.SetEnvironmentVariable("PATH", programs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             _server = Server.Start(_pipeName, Container.Resolve<IDockerUsersGroup>(), new ContainerControllerActivator(Container));
+        }
+
+        public static string NewFolder()
+        {
+            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "docker-tests", Guid.NewGuid().ToString())).FullName;
         }
 
         public void Dispose()

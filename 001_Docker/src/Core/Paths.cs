@@ -22,6 +22,12 @@ namespace Docker.Core
 
         public static string CommonApplicationData => EnsureDirectoryIsCreated(Path.Combine(ProgramData, "DockerDesktop"));
 
+        public static string HostInternalIpAddressFile => Path.Combine(CommonApplicationData, "host-internal-ip");
+
+        public static string DefaultVmDataFolder => Path.Combine(CommonApplicationData, "vm-data");
+
+        public static string DockerAdminExe => Path.Combine(InstallationFolder, "com.docker.admin.exe");
+
         public static string FullPath(string folder, string file)
         {
             return Path.GetFullPath(Path.Combine(folder, file));

@@ -1,4 +1,5 @@
 using System.Web.Http;
+using Docker.Backend.DNS;
 
 namespace Docker.Backend.HttpAPI
 {

@@ -1,6 +1,4 @@
 using Docker.Core.Di;
-using Docker.Core.IO;
-using Docker.Core.Logging;
 
 namespace Docker.Backend.Migration {
     [ImplementedBy(typeof(BackendAppMigrator))]
