@@ -5,16 +5,36 @@
 #include <grp.h>
 #include <stdint.h>
 #include <string.h>
+#include <unistd.h>
 
 #define ERROR_NONE_MAPPED 1332
 #define ERROR_INSUFFICIENT_BUFFER 122
 
+/* UTF-16 in, UTF-8 out. */
 static void narrow(const uint16_t *in, char *out, size_t size)
 {
-    size_t i = 0;
-    for (; in && in[i] && i + 1 < size; i++)
-        out[i] = (char)in[i];
-    out[i] = 0;
+    size_t n = 0;
+    for (; in && *in && n + 4 < size; in++) {
+        uint32_t c = *in;
+        if (c >= 0xD800 && c < 0xDC00 && in[1] >= 0xDC00 && in[1] < 0xE000)
+            c = 0x10000 + ((c - 0xD800) << 10) + (*++in - 0xDC00);
+        if (c < 0x80) {
+            out[n++] = (char)c;
+        } else if (c < 0x800) {
+            out[n++] = (char)(0xC0 | c >> 6);
+            out[n++] = (char)(0x80 | (c & 0x3F));
+        } else if (c < 0x10000) {
+            out[n++] = (char)(0xE0 | c >> 12);
+            out[n++] = (char)(0x80 | (c >> 6 & 0x3F));
+            out[n++] = (char)(0x80 | (c & 0x3F));
+        } else {
+            out[n++] = (char)(0xF0 | c >> 18);
+            out[n++] = (char)(0x80 | (c >> 12 & 0x3F));
+            out[n++] = (char)(0x80 | (c >> 6 & 0x3F));
+            out[n++] = (char)(0x80 | (c & 0x3F));
+        }
+    }
+    out[n] = 0;
 }
 
 /* advapi32: a local group's SID, as S-1-22-2-<gid> (the SID of a Unix group). */
@@ -46,4 +66,13 @@ int LookupAccountNameW(const uint16_t *system, const uint16_t *account, uint8_t 
     *domainSize = 0;
     *use = 2; /* SidTypeGroup */
     return 1;
+}
+
+/* Kernel32: a symbolic link at link to target (BOOLEAN: 1 on success, 0 with the error set). */
+unsigned char CreateSymbolicLinkW(const uint16_t *link, const uint16_t *target, uint32_t flags)
+{
+    char linkPath[4096], targetPath[4096];
+    narrow(link, linkPath, sizeof linkPath);
+    narrow(target, targetPath, sizeof targetPath);
+    return symlink(targetPath, linkPath) == 0;
 }

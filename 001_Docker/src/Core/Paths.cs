@@ -28,6 +28,8 @@ namespace Docker.Core
 
         public static string DockerAdminExe => Path.Combine(InstallationFolder, "com.docker.admin.exe");
 
+        public static string VersionPacksFolder => Path.Combine(CommonApplicationData, "version-packs");
+
         public static string FullPath(string folder, string file)
         {
             return Path.GetFullPath(Path.Combine(folder, file));

@@ -1,0 +1,7 @@
+namespace Docker.Core.BackendAPI
+{
+    public class UseCloudCliRequest
+    {
+        public bool Enable { get; set; }
+    }
+}
