@@ -76,3 +76,12 @@ unsigned char CreateSymbolicLinkW(const uint16_t *link, const uint16_t *target, 
     narrow(target, targetPath, sizeof targetPath);
     return symlink(targetPath, linkPath) == 0;
 }
+
+/* Kernel32: a hard link at link to the existing file (BOOL). */
+int CreateHardLinkW(const uint16_t *newLink, const uint16_t *existing, void *securityAttributes)
+{
+    char linkPath[4096], existingPath[4096];
+    narrow(newLink, linkPath, sizeof linkPath);
+    narrow(existing, existingPath, sizeof existingPath);
+    return link(existingPath, linkPath) == 0;
+}

@@ -30,6 +30,15 @@ namespace Docker.Core
 
         public static string VersionPacksFolder => Path.Combine(CommonApplicationData, "version-packs");
 
+        public static string EnterpriseConfigurationFile => Path.Combine(CommonApplicationData, "admin-settings.json");
+
+        /// <summary>
+        /// The executables in use, hard links to those of the enabled version pack.
+        /// </summary>
+        public static string ExecutablesFolder => Path.Combine(CommonApplicationData, "bin");
+
+        public static string VersionPackDataRoot(string version) => Path.Combine(CommonApplicationData, "version-packs-data", version);
+
         public static string FullPath(string folder, string file)
         {
             return Path.GetFullPath(Path.Combine(folder, file));

@@ -1,0 +1,22 @@
+using System.Collections.Generic;
+
+namespace Docker.Core
+{
+    /// <summary>
+    /// The user's settings, as the front end keeps them and sends them to the service.
+    /// </summary>
+    public class Settings
+    {
+        public bool UseWindowsContainers { get; set; }
+        public bool KubernetesEnabled { get; set; }
+        public bool ExposeDockerAPIOnTCP2375 { get; set; }
+        public string VersionPack { get; set; }
+
+        public string DaemonOptions { get; set; } = "{}";
+        public string WindowsDaemonOptions { get; set; } = "{}";
+        public string SysCtlConf { get; set; } = "";
+
+        public Dictionary<string, bool> SharedDrives { get; set; } = new Dictionary<string, bool>();
+        public bool SwarmFederationExplicitlyLoggedOut { get; set; }
+    }
+}
