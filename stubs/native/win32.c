@@ -3,6 +3,7 @@
  * that the jobs reach, each doing the real work on this machine. Strings come in as UTF-16. */
 #include <errno.h>
 #include <grp.h>
+#include <pwd.h>
 #include <stdint.h>
 #include <string.h>
 #include <unistd.h>
@@ -84,4 +85,24 @@ int CreateHardLinkW(const uint16_t *newLink, const uint16_t *existing, void *sec
     narrow(newLink, linkPath, sizeof linkPath);
     narrow(existing, existingPath, sizeof existingPath);
     return link(existingPath, linkPath) == 0;
+}
+
+/* userenv: the profile folder of the token's user (the token is the user's uid here). */
+int GetUserProfileDirectory(void *token, char *path, int *size)
+{
+    struct passwd *user = getpwuid((uid_t)(uintptr_t)token);
+    int length;
+    if (!user) {
+        errno = ERROR_NONE_MAPPED;
+        return 0;
+    }
+    length = (int)strlen(user->pw_dir) + 1;
+    if (!path || *size < length) {
+        *size = length;
+        errno = ERROR_INSUFFICIENT_BUFFER;
+        return 0;
+    }
+    memcpy(path, user->pw_dir, length);
+    *size = length;
+    return 1;
 }

@@ -39,6 +39,15 @@ namespace Docker.Core
 
         public static string VersionPackDataRoot(string version) => Path.Combine(CommonApplicationData, "version-packs-data", version);
 
+        /// <summary>
+        /// The Windows daemon's data root when no version pack is in use.
+        /// </summary>
+        public static string DefaultWindowsDaemonDataRoot => Path.Combine(ProgramData, "Docker");
+
+        public static string WindowsDaemonCertsFolder => Path.Combine(DefaultWindowsDaemonDataRoot, "certs.d");
+
+        public static string WindowsDaemonConfigFile => Path.Combine(CommonApplicationData, "daemon.json");
+
         public static string FullPath(string folder, string file)
         {
             return Path.GetFullPath(Path.Combine(folder, file));

@@ -11,6 +11,7 @@ namespace Docker.Core
         public bool KubernetesEnabled { get; set; }
         public bool ExposeDockerAPIOnTCP2375 { get; set; }
         public string VersionPack { get; set; }
+        public string VpnKitCIDR { get; set; } = "192.168.65.0/28";
 
         public string DaemonOptions { get; set; } = "{}";
         public string WindowsDaemonOptions { get; set; } = "{}";

@@ -8,7 +8,6 @@ using Docker.Backend.Utils;
 using Docker.Core;
 using Docker.Core.BackendAPI;
 using Docker.Core.Features;
-using Docker.Core.Logging;
 
 namespace Docker.Backend.HttpAPI {
     [RoutePrefix("windowscontainers")]

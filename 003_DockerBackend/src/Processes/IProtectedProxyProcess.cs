@@ -1,10 +1,7 @@
 using Docker.Backend.Utils;
 using Docker.Core;
 using Docker.Core.Di;
-using Docker.Core.IO;
-using Docker.Core.Logging;
 using Newtonsoft.Json;
-using System.Management;
 using System.Security.Principal;
 
 namespace Docker.Backend.Processes {
