@@ -1,6 +1,6 @@
 using System;
 using Docker.Core;
-using Docker.Core.di;
+using Docker.Core.Di;
 using Docker.WPF.Tracking;
 
 namespace Docker.WPF

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Docker.Core.di;
+using Docker.Core.Di;
 
 namespace Docker.WPF
 {

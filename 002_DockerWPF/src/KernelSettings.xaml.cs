@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using Docker.Core;
-using Docker.WPF.Properties;
 
 namespace Docker.WPF
 {

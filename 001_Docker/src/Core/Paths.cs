@@ -15,6 +15,8 @@ namespace Docker.Core
 
         public static string BinSymlinkFolder => Path.Combine(ResourcesPath, "bin");
 
+        public static string DockerCloudProxyExe => Path.Combine(ResourcesPath, "com.docker.cloud-proxy.exe");
+
         public static string DockerWincred => Path.Combine(ResourcesPath, "bin", "docker-credential-wincred.exe");
 
         public static string ProgramData =>

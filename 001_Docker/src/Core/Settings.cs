@@ -19,5 +19,13 @@ namespace Docker.Core
 
         public Dictionary<string, bool> SharedDrives { get; set; } = new Dictionary<string, bool>();
         public bool SwarmFederationExplicitlyLoggedOut { get; set; }
+
+        /// <summary>
+        /// True: the manual proxies below; false: the system's proxy.
+        /// </summary>
+        public bool ProxyHttpMode { get; set; }
+        public string OverrideProxyHttp { get; set; }
+        public string OverrideProxyHttps { get; set; }
+        public string OverrideProxyExclude { get; set; }
     }
 }

@@ -13,7 +13,7 @@ namespace Docker.WPF.CloudFederation
     /// </summary>
     public class CloudFederationApi : IDisposable
     {
-        public const string CloudApiBase = "https://cloud.docker.com";
+        public static readonly string CloudApiBase = Environment.GetEnvironmentVariable("DOCKER_CLOUD_URL") ?? "https://cloud.docker.com";
 
         private readonly HttpClient _client;
         private string _username;

@@ -97,7 +97,7 @@ namespace Docker.WPF.CloudFederation
                     var clientIdSecret = string.Format("{0}:{1}", ClientId, ClientSecret);
                     var basicAuthValue = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(clientIdSecret)));
                     client.DefaultRequestHeaders.Authorization = basicAuthValue;
-                    var response = await client.PostAsync("https://cloud.docker.com/id/oauth/token/", new FormUrlEncodedContent(new List<KeyValuePair<string, string>>
+                    var response = await client.PostAsync(CloudFederationApi.CloudApiBase + "/id/oauth/token/", new FormUrlEncodedContent(new List<KeyValuePair<string, string>>
                     {
                         new KeyValuePair<string, string>("grant_type", "password"),
                         new KeyValuePair<string, string>("scope", "account:read"),
