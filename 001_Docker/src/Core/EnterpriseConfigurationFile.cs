@@ -61,6 +61,10 @@ namespace Docker.Core
             {
                 settings.VersionPack = VersionPack.Value;
             }
+            if (LinuxVM?.DataFolder?.IsLocked == true)
+            {
+                settings.DataFolder = LinuxVM.DataFolder.Value;
+            }
             if (SharedDrives?.IsLocked == true)
             {
                 settings.SharedDrives = SharedDrives.Value;

@@ -13,6 +13,14 @@ namespace Docker.Core
         public string VersionPack { get; set; }
         public string VpnKitCIDR { get; set; } = "192.168.65.0/28";
 
+        /// <summary>
+        /// The Linux VM: its folder (null: Paths.DefaultVmDataFolder), processors, memory and disk size.
+        /// </summary>
+        public string DataFolder { get; set; }
+        public int Cpus { get; set; } = 2;
+        public int MemoryMiB { get; set; } = 2048;
+        public int DiskSizeMiB { get; set; } = 65536;
+
         public string DaemonOptions { get; set; } = "{}";
         public string WindowsDaemonOptions { get; set; } = "{}";
         public string SysCtlConf { get; set; } = "";

@@ -3,6 +3,7 @@ using System.IO;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web.Http;
+using Docker.Backend.HyperV;
 using Docker.Core;
 using Docker.Core.BackendAPI;
 using Microsoft.Management.Infrastructure;
@@ -34,7 +35,7 @@ namespace Docker.Backend.HttpAPI
         [HttpPost]
         public async Task CreateVMAsync([FromBody] CreateVMRequest request)
         {
-            await _hyperV.CreateOrConfigureAsync(request.Settings);
+            await _hyperV.CreateOrConfigureAsync(request.Settings.DataFolder, request.Settings.Cpus, request.Settings.MemoryMiB, request.Settings.DiskSizeMiB);
         }
 
         [Route("start")]
@@ -42,7 +43,7 @@ namespace Docker.Backend.HttpAPI
         public async Task<string> StartAsync([FromBody] Settings settings)
         {
             _hyperVGuids.Install();
-            await _hyperV.StartAsync(settings, this.Request.GetOwinContext().Request.CallCancelled);
+            await _hyperV.StartAsync(this.Request.GetOwinContext().Request.CallCancelled);
             return _hyperV.GetVMID();
         }
 
@@ -83,7 +84,7 @@ namespace Docker.Backend.HttpAPI
         [HttpPost]
         public async Task DestroyAsync([FromBody] DestroyVMRequest request)
         {
-            await _hyperV.DestroyAsync(request.KeepDisk, request.Settings);
+            await _hyperV.DestroyAsync(request.KeepDisk, request.Settings.DataFolder);
             _hyperVGuids.Remove();
         }
 

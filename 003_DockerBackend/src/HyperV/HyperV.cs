@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Reactive.Linq;
@@ -8,7 +10,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Docker.Core;
 using Docker.Core.BackendAPI;
-using Docker.Core.Backends;
 using Docker.Core.Di;
 using Microsoft.Management.Infrastructure;
 using Microsoft.Management.Infrastructure.Options;
@@ -34,6 +35,86 @@ namespace Docker.Backend.HyperV
         Task DestroyAsync(bool keepVolume, string dataFolder);
 
         string GetVMID();
+    }
+
+    /// <summary>
+    /// The Linux VM of the Docker engine, with its disk in its data folder and the ISO of the
+    /// resources.
+    /// </summary>
+    public class HyperV : IHyperV
+    {
+        private readonly IHyperVInfrastructure _infrastructure;
+        private readonly IInfrastructureObjectScopeProvider _scopeProvider;
+
+        public HyperV(IHyperVInfrastructure infrastructure, IInfrastructureObjectScopeProvider scopeProvider)
+        {
+            _infrastructure = infrastructure;
+            _scopeProvider = scopeProvider;
+        }
+
+        /// <exception cref="DockerException">Hyper-V can't run a VM here.</exception>
+        public CheckVirtualizationResult CheckHyperVState()
+        {
+            using (var scope = _scopeProvider.CreateRootVirtualizationV2())
+            {
+                if (!scope.EnumerateInstances<MsvmVirtualSystemManagementService>().Any())
+                {
+                    throw new DockerException("Hyper-V's virtual machine management service is not running");
+                }
+            }
+            using (var scope = _scopeProvider.CreateRootCimV2())
+            {
+                if (scope.EnumerateInstances<SimCim.Root.V2.Win32ComputerSystem>().Any(s => s.HypervisorPresent != true))
+                {
+                    throw new DockerException("The hypervisor is not running: virtualization must be enabled in the firmware");
+                }
+                return new CheckVirtualizationResult
+                {
+                    LogicalProcessors = (int)scope.EnumerateInstances<SimCim.Root.V2.Win32Processor>().Sum(p => p.NumberOfLogicalProcessors.Value)
+                };
+            }
+        }
+
+        public Task StartAsync(CancellationToken cancellationToken)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            return _infrastructure.StartVMAsync();
+        }
+
+        public async Task CreateOrConfigureAsync(string dataFolder, int cpus, int memoryMiB, int diskSizeMiB)
+        {
+            dataFolder = Paths.EnsureDirectoryIsCreated(dataFolder ?? Paths.DefaultVmDataFolder);
+            await _infrastructure.CreateOrConfigureDockerVMAsync(new VMCreationOptions
+            {
+                CPUs = cpus,
+                MemoryMB = memoryMiB,
+                VHDPath = Path.Combine(dataFolder, DiskPathHelper.VhdxName),
+                VHDSize = (ulong)diskSizeMiB * 1024 * 1024,
+                DockerDesktopISO = Path.Combine(Paths.ResourcesPath, "docker-desktop.iso")
+            });
+        }
+
+        public Task StopAsync()
+        {
+            return _infrastructure.StopVMAsync(false);
+        }
+
+        /// <summary>
+        /// Removes the VM and its switch, and the disk unless it is kept.
+        /// </summary>
+        public async Task DestroyAsync(bool keepVolume, string dataFolder)
+        {
+            await _infrastructure.RemoveVMAsync(true);
+            if (!keepVolume)
+            {
+                File.Delete(Path.Combine(dataFolder ?? Paths.DefaultVmDataFolder, DiskPathHelper.VhdxName));
+            }
+        }
+
+        public string GetVMID()
+        {
+            return _infrastructure.GetVMID();
+        }
     }
 
     /// <summary>

@@ -7,7 +7,6 @@ using System.Reactive.Threading.Tasks;
 using System.Text;
 using System.Threading.Tasks;
 using Docker.Core;
-using Docker.Core.Logging;
 using Microsoft.Management.Infrastructure;
 using Microsoft.Management.Infrastructure.Options;
 using Microsoft.Management.Infrastructure.Serialization;

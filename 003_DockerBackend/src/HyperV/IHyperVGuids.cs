@@ -1,9 +1,5 @@
 using System.Net.Http;
 using Docker.Core.BackendAPI;
-using Docker.Core.Backends;
-using Docker.Core.ChildProcess;
-using Docker.Core.Dm;
-using Docker.Core.Proxy;
 using Microsoft.Win32;
 
 namespace Docker.Backend.HyperV
