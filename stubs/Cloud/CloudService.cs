@@ -135,8 +135,8 @@ namespace Docker.Stubs.Cloud
             var previous = page > 1 ? pageUrl(page - 1) : null;
             var results = new JArray(all.Skip((page - 1) * _pageSize).Take(_pageSize));
             return v1
-                ? new JObject { ["meta"] = new JObject { ["total_count"] = all.Count, ["next"] = next, ["previous"] = previous }, ["objects"] = results }
-                : new JObject { ["count"] = all.Count, ["next"] = next, ["previous"] = previous, ["results"] = results };
+                ? new JObject { ["meta"] = new JObject { ["next"] = next, ["previous"] = previous }, ["objects"] = results }
+                : new JObject { ["next"] = next, ["previous"] = previous, ["results"] = results };
         }
     }
 }

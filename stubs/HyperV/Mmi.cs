@@ -171,7 +171,6 @@ namespace Microsoft.Management.Infrastructure.Options
     public class CimOperationOptions
     {
         public CancellationToken CancellationToken { get; set; }
-        public bool KeysOnly { get; set; }
     }
 }
 

@@ -76,7 +76,7 @@ namespace SimCim.Core
             return Host.Modifications.Select(i => new BookmarkedEvent<T>((T)(object)new SimCim.Root.Virtualization.V2.InstanceModificationEvent(i)));
         }
 
-        public CimOperationOptions KeysOnlyOption() => new CimOperationOptions { KeysOnly = true };
+        public CimOperationOptions KeysOnlyOption() => new CimOperationOptions();
 
         public void Dispose()
         {

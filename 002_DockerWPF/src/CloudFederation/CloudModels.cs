@@ -4,13 +4,10 @@ using Newtonsoft.Json;
 namespace Docker.WPF.CloudFederation
 {
     /// <summary>
-    /// A page of the v2 API: {"count": n, "next": url, "previous": url, "results": [...]}.
+    /// A page of the v2 API: {"next": url, "previous": url, "results": [...]}.
     /// </summary>
     public class PaginatedResult<T>
     {
-        [JsonProperty("count")]
-        public int Count { get; set; }
-
         [JsonProperty("next")]
         public string NextUrl { get; set; }
 
@@ -22,15 +19,12 @@ namespace Docker.WPF.CloudFederation
     }
 
     /// <summary>
-    /// A page of the v1 API: {"meta": {"next": url, "previous": url, ...}, "objects": [...]}.
+    /// A page of the v1 API: {"meta": {"next": url, "previous": url}, "objects": [...]}.
     /// </summary>
     public class PaginatedResultV1<T>
     {
         public class Pagination
         {
-            [JsonProperty("total_count")]
-            public int TotalCount { get; set; }
-
             [JsonProperty("next")]
             public string NextUrl { get; set; }
 

@@ -1,5 +1,5 @@
-using System.Diagnostics;
 using System.Linq;
+using Docker.Core;
 using Docker.Core.Di;
 using Docker.Core.Features;
 
@@ -16,6 +16,13 @@ namespace Docker.Backend.Features
     /// </summary>
     public class Installer : IInstaller
     {
+        private readonly Cmd _cmd;
+
+        public Installer(Cmd cmd)
+        {
+            _cmd = cmd;
+        }
+
         private static string WindowsFeatureName(Feature feature)
         {
             switch (feature)
@@ -31,19 +38,10 @@ namespace Docker.Backend.Features
             return new FeatureCheckResult { Missing = features.Where(f => !IsEnabled(f)).ToList() };
         }
 
-        private static bool IsEnabled(Feature feature)
+        private bool IsEnabled(Feature feature)
         {
-            using (var dism = Process.Start(new ProcessStartInfo("dism.exe", $"/Online /Get-FeatureInfo /FeatureName:{WindowsFeatureName(feature)}")
-            {
-                UseShellExecute = false,
-                CreateNoWindow = true,
-                RedirectStandardOutput = true
-            }))
-            {
-                var output = dism.StandardOutput.ReadToEnd();
-                dism.WaitForExit();
-                return dism.ExitCode == 0 && output.Split('\n').Any(l => l.Replace(" ", "").Trim() == "State:Enabled");
-            }
+            var dism = _cmd.Run("dism.exe", $"/Online /Get-FeatureInfo /FeatureName:{WindowsFeatureName(feature)}", RunOpts.Defaults);
+            return dism.ExitCode == 0 && dism.StandardOutput.Split('\n').Any(l => l.Replace(" ", "").Trim() == "State:Enabled");
         }
     }
 }
