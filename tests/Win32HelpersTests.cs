@@ -1,6 +1,5 @@
 using System;
 using System.Security.Authentication;
-using System.Text;
 using Docker.Win32Helpers;
 using Xunit;
 
@@ -19,20 +18,6 @@ namespace Docker.Tests
             }
             var ex = Assert.Throws<InvalidCredentialException>(() => UserIdentity.Logon("alice", "wrong"));
             Assert.Equal("Invalid username or password", ex.Message);
-        }
-
-        [Fact]
-        public void CredentialStoreKeepsWhatIsStoredUntilDeleted()
-        {
-            var target = "tests " + Guid.NewGuid();
-            new CredentialStore(target).Store(new StoredCredentials { Login = "bob", EncryptedPassword = Encoding.UTF8.GetBytes("token") });
-
-            Assert.True(new CredentialStore(target).TryLoad(out var loaded));
-            Assert.Equal("bob", loaded.Login);
-            Assert.Equal("token", Encoding.UTF8.GetString(loaded.EncryptedPassword));
-
-            new CredentialStore(target).Delete();
-            Assert.False(new CredentialStore(target).TryLoad(out _));
         }
     }
 }

@@ -1,6 +1,6 @@
 using System;
 using System.Threading.Tasks;
-using Docker.Core.Di;
+using Docker.Core.di;
 
 namespace Docker.WPF
 {

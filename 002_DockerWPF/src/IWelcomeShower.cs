@@ -1,4 +1,4 @@
-using Docker.Core.Di;
+using Docker.Core.di;
 
 namespace Docker.WPF
 {

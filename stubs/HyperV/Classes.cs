@@ -19,9 +19,7 @@ namespace SimCim.Root.Virtualization.V2
 
     public enum VirtualDiskType : ushort
     {
-        Fixed = 2,
-        Dynamic = 3,
-        Differencing = 4
+        Dynamic = 3
     }
 
     public class InstanceModificationEvent

@@ -14,14 +14,9 @@ namespace Microsoft.Management.Infrastructure
 {
     public enum NativeErrorCode
     {
-        Ok = 0,
-        Failed = 1,
-        AccessDenied = 2,
         InvalidNamespace = 3,
-        InvalidParameter = 4,
         InvalidClass = 5,
-        NotFound = 6,
-        NotSupported = 7
+        NotFound = 6
     }
 
     public class CimException : Exception
@@ -53,7 +48,6 @@ namespace Microsoft.Management.Infrastructure
     [Flags]
     public enum CimFlags : long
     {
-        None = 0,
         Key = 0x100
     }
 

@@ -1,6 +1,7 @@
 /* Stand-in for the Windows DLLs that the project P/Invokes (advapi32, Kernel32, userenv), built
- * by .ci/run as one shared library that Mono loads under each DLL's name. Only the entry points
- * that the jobs reach, each doing the real work on this machine. Strings come in as UTF-16. */
+ * by the BuildNativeStandIn target of stubs/stubs.csproj as one shared library that Mono loads
+ * under each DLL's name. Only the entry points that the jobs reach, each doing the real work on
+ * this machine. Strings come in as UTF-16. */
 #include <errno.h>
 #include <grp.h>
 #include <pwd.h>

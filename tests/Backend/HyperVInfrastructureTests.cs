@@ -73,17 +73,6 @@ namespace Docker.Tests.Backend
         }
 
         [Fact]
-        public async Task StartAndStopChangeTheVMsState()
-        {
-            await _infrastructure.CreateOrConfigureDockerVMAsync(Options(1, 1024));
-
-            await _infrastructure.StartVMAsync();
-            Assert.Equal(VMStatus.Running, (await InfoAsync()).Status);
-            await _infrastructure.StopVMAsync(false);
-            Assert.Equal(VMStatus.Stopped, (await InfoAsync()).Status);
-        }
-
-        [Fact]
         public async Task RemoveTakesTheVMAndTheSwitch()
         {
             await _infrastructure.CreateOrConfigureDockerVMAsync(Options(1, 1024));

@@ -33,7 +33,7 @@ namespace Docker.Tests.Backend
 
             Assert.Equal(200, status);
             Assert.Equal("2.0.0", JObject.Parse(body)["version"].Value<string>());
-            Assert.NotNull(JObject.Parse(body)["buildNumber"]);
+            Assert.Equal(JTokenType.Integer, JObject.Parse(body)["buildNumber"].Type);
         }
 
         [Fact]

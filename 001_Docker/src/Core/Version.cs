@@ -7,7 +7,7 @@ namespace Docker.Core
     public interface IVersion
     {
         string Version { get; }
-        string BuildNumber { get; }
+        int BuildNumber { get; }
     }
 
     /// <summary>
@@ -20,6 +20,6 @@ namespace Docker.Core
 
         string IVersion.Version => $"{_assemblyVersion.Major}.{_assemblyVersion.Minor}.{_assemblyVersion.Build}";
 
-        public string BuildNumber => _assemblyVersion.Revision.ToString();
+        public int BuildNumber => _assemblyVersion.Revision;
     }
 }

@@ -1,5 +1,5 @@
 using Docker.Core;
-using Docker.Core.Di;
+using Docker.Core.di;
 
 namespace Docker.WPF.Credentials
 {

@@ -1,5 +1,5 @@
 using System.Threading.Tasks;
-using Docker.Core.Di;
+using Docker.Core.di;
 
 namespace Docker.WPF.Update
 {

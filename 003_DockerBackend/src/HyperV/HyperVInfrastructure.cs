@@ -813,7 +813,7 @@ namespace Docker.Backend.HyperV
                 return false;
             }
 
-            return shutdown.EnabledState == (ushort) HyperVVMStatus.Running;
+            return shutdown.EnabledState == (ushort) VMStatus.Running;
         }
 
         private async Task RemoveSwitchAsync(IInfrastructureObjectScope scope, HyperVTaskMonitor monitor)

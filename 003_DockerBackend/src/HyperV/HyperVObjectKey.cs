@@ -51,13 +51,4 @@ namespace Docker.Backend.HyperV
             return $"{_namespace}:{_className}.{_keyName}=\"{_keyValue.Replace("\\", "\\\\").Replace("\"", "\\\"")}\"";
         }
     }
-
-    /// <summary>
-    /// EnabledState codes of Hyper-V's components (2 and 3 are standard CIM values).
-    /// </summary>
-    public enum HyperVVMStatus : ushort
-    {
-        Running = 2,
-        Stopped = 3
-    }
 }

@@ -2,6 +2,7 @@ using Docker.Backend.Utils;
 using Docker.Core;
 using Docker.Core.Di;
 using Newtonsoft.Json;
+using System.Management;
 using System.Security.Principal;
 
 namespace Docker.Backend.Processes {

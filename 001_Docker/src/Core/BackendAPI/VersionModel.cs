@@ -3,7 +3,7 @@ namespace Docker.Core.BackendAPI
     public class VersionModel
     {
         public string Version { get; set; }
-        public string BuildNumber { get; set; }
+        public int BuildNumber { get; set; }
 
         public static VersionModel FromVersion(IVersion version)
         {
