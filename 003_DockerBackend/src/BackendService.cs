@@ -44,7 +44,7 @@ namespace Docker.Backend
     private IContainerEngine _currentLinuxEngine;
     /// <summary>
     /// Non-null while a gather runs. StopGatherDiagnostics clears it, and GatherDiagnostics reads a
-    /// cleared field as a cancel.
+    /// cleared or replaced field as a cancel.
     /// </summary>
     private Process _gatherProcess;
 
@@ -498,24 +498,28 @@ namespace Docker.Backend
       startInfo.EnvironmentVariables["TMP"] = Path.Combine(userProfile, "AppData", "Local", "Temp");
       startInfo.EnvironmentVariables["TEMP"] = Path.Combine(userProfile, "AppData", "Local", "Temp");
 
-      _gatherProcess = Process.Start(startInfo);
+      using var process = Process.Start(startInfo);
+      _gatherProcess = process;
 
       // https://msdn.microsoft.com/en-us/library/system.diagnostics.process.standardoutput(v=vs.110).aspx
       // Example#3 => Read the output stream first and then wait
-      var processOutput = _gatherProcess.StandardOutput.ReadToEnd();
+      var processOutput = process.StandardOutput.ReadToEnd();
 
       // Output is read fully before waiting, so a full stdout pipe cannot block the child while
       // this thread waits.
-      _gatherProcess?.WaitForExit();
+      process.WaitForExit();
 
-      // Becomes null when StopGatherDiagnostics cancels during the wait.
-      if (_gatherProcess == null)
+      // Becomes null (or the next gather's process) when StopGatherDiagnostics cancels during the wait.
+      if (_gatherProcess != process)
       {
         // Process has been discarded because user canceled diag gathering
         return null;
       }
 
-      if (_gatherProcess.ExitCode != 0)
+      // Cleared once it has exited, so a later stop finds nothing to kill.
+      _gatherProcess = null;
+
+      if (process.ExitCode != 0)
       {
         var error = "Failed to run '" + startInfo.FileName + "' gather.";
         _logger.Error(error);
@@ -523,8 +527,6 @@ namespace Docker.Backend
       }
 
       var (uploadId, uploadPath) = _diagnosticOutputParser.GetDiagnosticsIdAndPath(processOutput);
-      // Cleared after a normal exit, so a later stop finds nothing to kill.
-      _gatherProcess = null;
 
       if (!File.Exists(uploadPath))
       {
@@ -556,19 +558,20 @@ namespace Docker.Backend
 
     public void StopGatherDiagnostics()
     {
-      if (_gatherProcess != null && !_gatherProcess.HasExited)
+      var process = _gatherProcess;
+      if (process != null && !process.HasExited)
       {
+        // Cleared before the kill, so the waiting gather reads it as a cancel.
+        _gatherProcess = null;
         try
         {
           // Kill throws InvalidOperationException if the process exits after the HasExited check.
-          _gatherProcess.Kill();
+          process.Kill();
         }
         catch (InvalidOperationException)
         {
           // ignored
         }
-
-        _gatherProcess = null;
       }
     }
 

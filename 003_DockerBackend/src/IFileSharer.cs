@@ -6,7 +6,7 @@ namespace Docker.Backend
     /// <summary>
     /// Resolving this interface yields the adapter, which chooses the sharer per call.
     /// </summary>
-    [Di.ImplementedBy(typeof(FileSharerAdapter))]
+    [Core.Di.ImplementedBy(typeof(FileSharerAdapter))]
     public interface IFileSharer
     {
         string[] GetSharedDrives();

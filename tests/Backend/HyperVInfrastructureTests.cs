@@ -104,5 +104,39 @@ namespace Docker.Tests.Backend
 
             await Assert.ThrowsAsync<InvalidVMConfigurationException>(() => _infrastructure.CompactVHDAsync(CompactVHDMode.Quick));
         }
+
+        /// <summary>
+        /// A scope whose job events the test sends.
+        /// </summary>
+        private class EventsScope : IInfrastructureObjectScope
+        {
+            public readonly System.Reactive.Subjects.Subject<BookmarkedEvent<InstanceModificationEvent>> Events = new System.Reactive.Subjects.Subject<BookmarkedEvent<InstanceModificationEvent>>();
+            public Microsoft.Management.Infrastructure.CimSession CimSession => null;
+            public Mapper Mapper { get; } = new Mapper();
+            public System.Collections.Generic.IEnumerable<T> EnumerateInstances<T>() where T : IInfrastructureObject => throw new NotSupportedException();
+            public System.Collections.Generic.IEnumerable<T> QueryInstances<T>(string filter, Microsoft.Management.Infrastructure.Options.CimOperationOptions options = null) where T : IInfrastructureObject => throw new NotSupportedException();
+            public IObservable<T> QueryInstancesAsync<T>(string filter, Microsoft.Management.Infrastructure.Options.CimOperationOptions options = null) where T : IInfrastructureObject => throw new NotSupportedException();
+            public IObservable<BookmarkedEvent<T>> SubscribeToEvents<T>(uint? pollingInterval, string filter, Microsoft.Management.Infrastructure.Options.CimOperationOptions options) => (IObservable<BookmarkedEvent<T>>)(object)Events;
+            public Microsoft.Management.Infrastructure.Options.CimOperationOptions KeysOnlyOption() => throw new NotSupportedException();
+            public void Dispose() { }
+        }
+
+        [Fact]
+        public void AJobAwaitedWhenTheEventsFailOrEndIsEnded()
+        {
+            foreach (var error in new[] { new InvalidOperationException("events lost"), null })
+            {
+                var scope = new EventsScope();
+                using (var monitor = new HyperVTaskMonitor(scope))
+                {
+                    var job = (CIMConcreteJob)scope.Mapper.Create(scope, new Microsoft.Management.Infrastructure.CimInstance("CIM_ConcreteJob", "root/virtualization/v2"));
+                    job.InstanceID = "job";
+                    var wait = monitor.AwaitableFor(job).WaitForCompletionOrFailureAsync();
+                    if (error == null) scope.Events.OnCompleted(); else scope.Events.OnError(error);
+                    var ended = Assert.Throws<AggregateException>(() => wait.Wait(1000)).InnerException;
+                    if (error == null) Assert.IsType<TaskCanceledException>(ended); else Assert.Same(error, ended);
+                }
+            }
+        }
     }
 }

@@ -100,7 +100,8 @@ namespace Docker.Tests.Backend
         [Fact]
         public void MoveDataFolderMovesTheDisksUnlessTheAdministratorLockedIt()
         {
-            var newDir = Path.Combine(BackendService.NewFolder(), "new");
+            // /dev/shm is another volume than the temp folder, where there is one
+            var newDir = Path.Combine(Directory.Exists("/dev/shm") ? "/dev/shm" : BackendService.NewFolder(), System.Guid.NewGuid().ToString());
             File.WriteAllText(Disk, "disk");
             File.WriteAllText(Path.Combine(_dataFolder, "log.txt"), "");
             Directory.CreateDirectory(Path.Combine(_dataFolder, "data", "sub"));
@@ -125,6 +126,7 @@ namespace Docker.Tests.Backend
             finally
             {
                 File.Delete(Paths.EnterpriseConfigurationFile);
+                Directory.Delete(newDir, true);
             }
         }
     }

@@ -376,7 +376,9 @@ namespace Docker.Backend.ContainerEngine
             }
 
             // A new source is needed because a cancelled token cannot be reset; the lambda reads
-            // the field each time, so it sees the source created here.
+            // the field each time, so it sees the source created here. The one from an earlier,
+            // failed start is cancelled first so that its keep-alive loop ends.
+            this._keepAliveCTS.Cancel();
             this._keepAliveCTS = new CancellationTokenSource();
             var keepAliveTask = new Task(
                 () => this._keepAlive.KeepAlive(WslDataDistroName, this._keepAliveCTS.Token),
@@ -574,7 +576,7 @@ namespace Docker.Backend.ContainerEngine
             if (this._identityRecorder.RecordedIdentity == null)
             {
                 // do not run it in the "hey you" mode (without a proper user profile loaded process - crashes)
-                var process = Process.Start(new ProcessStartInfo
+                using var process = Process.Start(new ProcessStartInfo
                 {
                     FileName = Paths.WslExe,
                     Arguments = "--unregister " + name,

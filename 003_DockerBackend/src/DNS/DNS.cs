@@ -63,8 +63,8 @@ namespace Docker.Backend.DNS
             else
                 File.WriteAllText(Paths.HostInternalIpAddressFile, mainIpAddress);
 
-            _lastIp = mainIpAddress;
             var res = PatchSystemHosts(mainIpAddress);
+            _lastIp = mainIpAddress;
             return res;
         }
 

@@ -184,7 +184,7 @@ namespace Docker.Backend.HttpAPI
                 {
                     try
                     {
-                        Directory.Move(directory, newFilePath);
+                        Microsoft.VisualBasic.FileIO.FileSystem.MoveDirectory(directory, newFilePath);
                     }
                     catch (Exception ex)
                     {

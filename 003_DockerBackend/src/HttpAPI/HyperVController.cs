@@ -197,7 +197,7 @@ namespace Docker.Backend.HttpAPI
 
                 try
                 {
-                    Directory.Move(folder, newPath);
+                    Microsoft.VisualBasic.FileIO.FileSystem.MoveDirectory(folder, newPath);
                 }
                 catch (Exception ex)
                 {

@@ -145,10 +145,15 @@ namespace Docker.Backend.HyperV
                 foreach (var system in systems)
                 {
                     // Only running systems are sent a state change, so a VM that is already
-                    // stopped or in another state is left alone.
+                    // stopped or in another state is left alone. Unless turned off, a guest whose
+                    // shutdown service runs is shut down.
                     if (system.EnabledState == (ushort)VMStatus.Running)
                     {
                         VMStatus desiredState = VMStatus.Stopped;
+                        if (!turnOff && IsShutdownServiceRunning(system))
+                        {
+                            desiredState = VMStatus.ForceShutdown;
+                        }
 
                         var (retval, job) = system.RequestStateChange((ushort)desiredState);
                         await HandleMaybeAsyncJob(monitor, retval, job);

@@ -52,11 +52,25 @@ namespace Docker.Backend.HyperV
         private void OnCompleted()
         {
             _observerCompletion.SetResult(0);
+            EndUnfinishedJobs();
         }
 
         private void OnError(Exception err)
         {
             _observerCompletion.TrySetException(err);
+            EndUnfinishedJobs();
+        }
+
+        /// <summary>
+        /// Without events no job finishes any more: its waiters get the subscription's error, or
+        /// are cancelled when the events just ended.
+        /// </summary>
+        private void EndUnfinishedJobs()
+        {
+            lock (_jobs)
+            {
+                foreach (var job in _jobs) job.Value.End(_observerCompletion.Task.Exception?.InnerException);
+            }
         }
 
         /// <summary>
@@ -82,6 +96,7 @@ namespace Docker.Backend.HyperV
                 if (_jobs.TryGetValue(job.InstanceID, out existingValue)) return existingValue;
                 var value = new AwaitableHyperVJob(job);
                 _jobs.Add(job.InstanceID, value);
+                if (_observerCompletion.Task.IsCompleted) value.End(_observerCompletion.Task.Exception?.InnerException);
                 return value;
             }
         } 
@@ -130,6 +145,16 @@ namespace Docker.Backend.HyperV
         {
             // Has no effect on a job whose task has already completed.
             lock (_jobCompletedPromise) _jobCompletedPromise.TrySetCanceled();
+        }
+
+        public void End(Exception error)
+        {
+            // Has no effect on a job whose task has already completed.
+            lock (_jobCompletedPromise)
+            {
+                if (error == null) _jobCompletedPromise.TrySetCanceled();
+                else _jobCompletedPromise.TrySetException(error);
+            }
         }
     }
 }

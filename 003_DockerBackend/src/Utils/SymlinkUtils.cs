@@ -9,7 +9,7 @@ namespace Docker.Backend.Utils
 {
     public class SymlinkUtils
     {
-        [DllImport("Kernel32.dll", CharSet = CharSet.Unicode)]
+        [DllImport("Kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         static extern bool CreateHardLink(string lpFileName, string lpExistingFileName, IntPtr lpSecurityAttributes);
 
         [DllImport("Kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]

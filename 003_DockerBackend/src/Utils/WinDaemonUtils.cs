@@ -80,8 +80,14 @@ namespace Docker.Backend.Utils
                                 _logger.Debug($"removing " + system.Id);
                                 var hcsTerminate = HcsFactory.GetHcs();
                                 hcsTerminate.OpenComputeSystem(system.Id, out IntPtr systemHandle);
-                                hcsTerminate.TerminateComputeSystem(systemHandle, "");
-                                hcsTerminate.CloseComputeSystem(systemHandle);
+                                try
+                                {
+                                    hcsTerminate.TerminateComputeSystem(systemHandle, "");
+                                }
+                                finally
+                                {
+                                    hcsTerminate.CloseComputeSystem(systemHandle);
+                                }
                             }
                         }
 

@@ -36,8 +36,9 @@ namespace Docker.Backend.Wmi
     public WmiObject GetOrNull(string className, Predicate<ManagementBaseObject> filter = null)
     {
       using (var searcher = new ManagementObjectSearcher(_root, new SelectQuery(className)))
+      using (var results = searcher.Get())
       {
-        foreach (ManagementObject mgmtObj in searcher.Get())
+        foreach (ManagementObject mgmtObj in results)
         {
           if (filter == null || filter(mgmtObj))
           {
