@@ -4,11 +4,11 @@ using Docker.Core;
 
 namespace Docker.WPF
 {
-    internal class WindowsDamonSettingsHandler : IDaemonSettingsHandler
+    internal class WindowsDaemonSettingsHandler : IDaemonSettingsHandler
     {
         private readonly IActions _actions;
 
-        public WindowsDamonSettingsHandler(IActions actions)
+        public WindowsDaemonSettingsHandler(IActions actions)
         {
             _actions = actions;
         }

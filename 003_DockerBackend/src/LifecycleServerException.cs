@@ -1,9 +1,4 @@
 using System;
-using System.Net.Http;
-using System.Net.Sockets;
-using System.ServiceProcess;
-using ICSharpCode.SharpZipLib.Zip;
-using Newtonsoft.Json;
 
 namespace Docker.Backend
 {
