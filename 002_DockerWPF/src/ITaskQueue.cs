@@ -1,6 +1,6 @@
 using System;
 using System.Threading.Tasks;
-using Docker.Core.di;
+using Docker.Core.Di;
 
 namespace Docker.WPF
 {

@@ -1,4 +1,4 @@
-using Docker.Core.di;
+using Docker.Core.Di;
 
 namespace Docker.WPF
 {

@@ -1,5 +1,5 @@
 using Docker.Core;
-using Docker.Core.di;
+using Docker.Core.Di;
 
 namespace Docker.WPF.Credentials
 {

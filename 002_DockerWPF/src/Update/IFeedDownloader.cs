@@ -1,5 +1,5 @@
 using System.Threading.Tasks;
-using Docker.Core.di;
+using Docker.Core.Di;
 
 namespace Docker.WPF.Update
 {

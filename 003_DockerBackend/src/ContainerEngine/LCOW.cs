@@ -3,7 +3,7 @@ using Docker.Core.backend;
 using Docker.Backend.Features;
 using Docker.Backend.Processes;
 using Docker.Core.Features;
-using Docker.Core.di;
+using Docker.Core.Di;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
