@@ -311,13 +311,13 @@ namespace Docker.Backend.HyperV
                 // The template is copied into a new instance so that the definition returned by
                 // the capabilities query is left unchanged. Only the name and the secure boot
                 // setting differ from the default Generation 2 subtype.
-                var managmentSettingsCustom = new MsvmVirtualSystemSettingData(scope,
+                var managementSettingsCustom = new MsvmVirtualSystemSettingData(scope,
                     new CimInstance(managementSettings.AsCimInstance()));
-                managmentSettingsCustom.ElementName = VMName;
-                managmentSettingsCustom.SecureBootEnabled = false;
+                managementSettingsCustom.ElementName = VMName;
+                managementSettingsCustom.SecureBootEnabled = false;
 
                 var (retval, job, result) = vmService.DefineSystem(null, new string[0],
-                    Serialize(managmentSettingsCustom.AsCimInstance()));
+                    Serialize(managementSettingsCustom.AsCimInstance()));
 
                 await HandleMaybeAsyncJob(monitor, retval, job);
 
@@ -332,15 +332,13 @@ namespace Docker.Backend.HyperV
 
                 var opts = scope.KeysOnlyOption();
 
-                var vm = result;
-
-                var vmSettings = scope.Associations().MsvmSettingsDefineState.SettingData(vm, opts).OfType<CIMVirtualSystemSettingData>().Single();
+                var vmSettings = scope.Associations().MsvmSettingsDefineState.SettingData(result, opts).OfType<CIMVirtualSystemSettingData>().Single();
 
                 // Order matters here. The SCSI controller must exist before the hard disk and DVD
                 // drives can name it as their parent, and GetVMInfoAsync later expects exactly one
                 // controller with two drives.
-                var vmComponents = await CreateScsiControllersAsync(scope, vmService, vmSettings, monitor);
-                var scsiController0 = vmComponents[0];
+                var scsiControllers = await CreateScsiControllersAsync(scope, vmService, vmSettings, monitor);
+                var scsiController0 = scsiControllers[0];
                 // The hard disk drive goes at address 0 and the DVD drive at address 1.
                 // GetVMInfoAsync and ConfigureVMAsync read the drives by position in the list, as
                 // [0] for the disk and [1] for the ISO.
@@ -356,8 +354,7 @@ namespace Docker.Backend.HyperV
 
                 // The VM is read back through the same path an existing VM takes. That way a
                 // freshly created VM is checked against the same structure rules.
-                var connected = await GetVMInfoAsync();
-                return connected;
+                return await GetVMInfoAsync();
             }
         }
 
@@ -470,10 +467,8 @@ namespace Docker.Backend.HyperV
                     await HandleMaybeAsyncJob(monitor, retval, job);
                 }
 
-                var vmDefineElements = vmResources;
-
                 // One SCSI controller with two drives
-                var scsiControllers = GetSyntheticScsiControllers(vmDefineElements).ToList();
+                var scsiControllers = GetSyntheticScsiControllers(vmResources).ToList();
                 if (scsiControllers.Count != 1)
                 {
                     throw new InvalidVMConfigurationException("VM should have 1 scsi controller");
@@ -582,10 +577,8 @@ namespace Docker.Backend.HyperV
                 }
 
                 // No other ethernet ports
-                var vmComponentsOfDefineBasedSetting = vmDefineElements;
-
                 var existingEthernetPorts =
-                    vmComponentsOfDefineBasedSetting.OfType<MsvmEthernetPortAllocationSettingData>().ToList();
+                    vmResources.OfType<MsvmEthernetPortAllocationSettingData>().ToList();
                 // The VM must end up with no network adapters at all. GetVMInfoAsync rejects a VM
                 // that has an ethernet port allocation.
                 if (existingEthernetPorts.Count > 0)
@@ -595,7 +588,7 @@ namespace Docker.Backend.HyperV
                 }
 
                 var existingSyntheticEthernetPorts =
-                    vmComponentsOfDefineBasedSetting.OfType<MsvmSyntheticEthernetPortSettingData>().ToList();
+                    vmResources.OfType<MsvmSyntheticEthernetPortSettingData>().ToList();
                 if (existingSyntheticEthernetPorts.Count > 0)
                 {
                     var (retval, job) = vmService.RemoveResourceSettings(existingSyntheticEthernetPorts);
@@ -762,21 +755,20 @@ namespace Docker.Backend.HyperV
                     .PartComponent((CIMVirtualSystemSettingData)definedSettings).ToList();
 
                 
-                var memoryService = vmComponents.OfType<MsvmMemorySettingData>().Single();
+                var memory = vmComponents.OfType<MsvmMemorySettingData>().Single();
                 // VirtualQuantity is the memory size in MB. It is read as the fixed size because
                 // ConfigureVMAsync turns dynamic memory off.
-                dockerVm.MemoryMB = (int) memoryService.VirtualQuantity.GetValueOrDefault();
+                dockerVm.MemoryMB = (int) memory.VirtualQuantity.GetValueOrDefault();
 
                 // No other ethernet ports
-                var vmDefineElements = vmComponents;
-                var ethernetSwitches = vmDefineElements.OfType<MsvmEthernetPortAllocationSettingData>().ToList();
-                if (ethernetSwitches.Count > 0)
+                var ethernetPorts = vmComponents.OfType<MsvmEthernetPortAllocationSettingData>().ToList();
+                if (ethernetPorts.Count > 0)
                 {
                     throw new InvalidVMConfigurationException("VM has an ethernet port allocated");
                 }
 
                 // One SCSI controller with two drives
-                var scsiDevices = GetSyntheticScsiControllers(vmDefineElements).ToList();
+                var scsiDevices = GetSyntheticScsiControllers(vmComponents).ToList();
                 if (scsiDevices.Count != 1)
                 {
                     throw new InvalidVMConfigurationException("VM should have 1 scsi controller1");
@@ -825,21 +817,21 @@ namespace Docker.Backend.HyperV
         {
             // Two things are looked up here. The switch objects with this name are destroyed, and
             // the internal ports with the same name are used to find host adapter addresses.
-            var vms = scope.QueryInstances<MsvmVirtualEthernetSwitch>($"ElementName = '{SwitchName}'");
+            var vmswitches = scope.QueryInstances<MsvmVirtualEthernetSwitch>($"ElementName = '{SwitchName}'");
 
-            var switches = scope.QueryInstances<MsvmInternalEthernetPort>($"ElementName = '{SwitchName}'");
+            var internalPorts = scope.QueryInstances<MsvmInternalEthernetPort>($"ElementName = '{SwitchName}'");
             var switchService = scope.EnumerateInstances<MsvmVirtualEthernetSwitchManagementService>().Single();
-            foreach (var ethsw in switches)
+            foreach (var port in internalPorts)
             {
                 // DeviceID is expected as "Microsoft:{GUID}". Substring(10) drops the
                 // ten-character "Microsoft:" prefix, and the braces are added back to match the
                 // network adapter's DeviceID.
-                if (ethsw.DeviceID?.StartsWith("Microsoft:") != false)
+                if (port.DeviceID?.StartsWith("Microsoft:") != false)
                 {
                     using (var standardScope = _scopeProvider.CreateRootStandardCimV2())
                     {
                         var addresses = standardScope
-                            .QueryInstances<SimCim.Root.StandardCimV2.MSFTNetAdapter>($"DeviceID = '{{{ethsw.DeviceID.Substring(10)}}}'")
+                            .QueryInstances<SimCim.Root.StandardCimV2.MSFTNetAdapter>($"DeviceID = '{{{port.DeviceID.Substring(10)}}}'")
                             .SelectMany(a => new SimCim.Root.StandardCimV2.MSFTNetIPInterfaceAdapterAssociation(a.InfrastuctureObjectScope).Antecedent(a))
                             .SelectMany(i => new SimCim.Root.StandardCimV2.MSFTNetIPInterfaceIPAddressAssociation(i.InfrastuctureObjectScope).Dependent(i)).ToList();
                         // The IP addresses bound to the switch's host adapter are deleted before
@@ -852,9 +844,9 @@ namespace Docker.Backend.HyperV
                 }
             }
 
-            foreach (var vm in vms)
+            foreach (var vmswitch in vmswitches)
             {
-                var (retval, job) = switchService.DestroySystem(vm);
+                var (retval, job) = switchService.DestroySystem(vmswitch);
                 await HandleMaybeAsyncJob(monitor, retval, job);
             }
         }

@@ -17,7 +17,7 @@ namespace Docker.Backend.HyperV
     {
         private readonly CimOperationOptions               _options;
         private readonly IInfrastructureObjectScope        _scope;
-        private readonly IDisposable                       _subscribtion;
+        private readonly IDisposable                       _subscription;
         private readonly CancellationTokenSource           _cts     = new CancellationTokenSource();
         private readonly Dictionary<string, AwaitableHyperVJob> _jobs    = new Dictionary<string, AwaitableHyperVJob>();
 
@@ -28,7 +28,7 @@ namespace Docker.Backend.HyperV
             _scope = scope;
             _options = new CimOperationOptions {CancellationToken = _cts.Token};
 
-            _subscribtion = _scope.SubscribeToEvents<InstanceModificationEvent>(
+            _subscription = _scope.SubscribeToEvents<InstanceModificationEvent>(
                 1,
                 "TargetInstance ISA 'CIM_ConcreteJob'",
                 _options)
@@ -41,7 +41,7 @@ namespace Docker.Backend.HyperV
         /// </summary>
         public void Dispose()
         {
-            _subscribtion.Dispose();
+            _subscription.Dispose();
             _cts.Cancel();
             lock (_jobs)
             {
