@@ -166,10 +166,10 @@ namespace Docker.WPF.CloudFederation
         }
 
         /// <summary>
-        /// Builds a summary of at most showMoreThreshould items per list, with a flag when more
+        /// Builds a summary of at most showMoreThreshold items per list, with a flag when more
         /// exist. With a threshold of 5 and 8 repositories, 5 are kept and the flag is true.
         /// </summary>
-        public async Task<AllSwarmsAndReposResume> GetSwarmsAndReposResumeAsync(int showMoreThreshould = 5)
+        public async Task<AllSwarmsAndReposResume> GetSwarmsAndReposResumeAsync(int showMoreThreshold = 5)
         {
             var result = new AllSwarmsAndReposResume();
             // The user's own requests start before the organizations are fetched, so they overlap
@@ -188,12 +188,12 @@ namespace Docker.WPF.CloudFederation
 
             var userSwarms = await userSwarmsTask;
             var userRepos = await userReposTask;
-            result.UserSwarms = userSwarms.Objects.Take(showMoreThreshould).ToList();
+            result.UserSwarms = userSwarms.Objects.Take(showMoreThreshold).ToList();
             // Counts only the first page, so the flag reflects more items on that page, not across
             // all pages.
-            result.ShouldShowMoreUserSwarms = userSwarms.Objects.Count > showMoreThreshould;
-            result.UserRepos = userRepos.Results.Take(showMoreThreshould).ToList();
-            result.ShouldShowMoreUserRepos = userRepos.Results.Count > showMoreThreshould;
+            result.ShouldShowMoreUserSwarms = userSwarms.Objects.Count > showMoreThreshold;
+            result.UserRepos = userRepos.Results.Take(showMoreThreshold).ToList();
+            result.ShouldShowMoreUserRepos = userRepos.Results.Count > showMoreThreshold;
             result.OrganizationSwarms = new List<OrganizationSwarmsAndRepos>();
             foreach (var orgsResult in orgsResults)
             {
@@ -204,10 +204,10 @@ namespace Docker.WPF.CloudFederation
                 result.OrganizationSwarms.Add(new OrganizationSwarmsAndRepos
                 {
                     Organization = orgsResult.Item1,
-                    Swarms = swarms.Objects.Take(showMoreThreshould).ToList(),
-                    Repos = repos.Results.Take(showMoreThreshould).ToList(),
-                    ShouldShowMoreSwarms = swarms.Objects.Count > showMoreThreshould,
-                    ShouldShowMoreRepos = repos.Results.Count > showMoreThreshould
+                    Swarms = swarms.Objects.Take(showMoreThreshold).ToList(),
+                    Repos = repos.Results.Take(showMoreThreshold).ToList(),
+                    ShouldShowMoreSwarms = swarms.Objects.Count > showMoreThreshold,
+                    ShouldShowMoreRepos = repos.Results.Count > showMoreThreshold
                 });
             }
 

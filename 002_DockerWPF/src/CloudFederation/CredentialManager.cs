@@ -44,8 +44,7 @@ namespace Docker.WPF.CloudFederation
             {
                 // Despite the field name, the bytes are decoded as plain UTF-8 text, matching how
                 // StoreOauthCredentials writes them.
-                var stock = new Credential(stored.Login, Encoding.UTF8.GetString(stored.EncryptedPassword));
-                return stock;
+                return new Credential(stored.Login, Encoding.UTF8.GetString(stored.EncryptedPassword));
             }
             return null;
         }
@@ -55,8 +54,7 @@ namespace Docker.WPF.CloudFederation
             StoredCredentials stored;
             if (_store.TryLoad(out stored))
             {
-                var cred = new Credential(stored.Login, Encoding.UTF8.GetString(stored.EncryptedPassword));
-                return cred;
+                return new Credential(stored.Login, Encoding.UTF8.GetString(stored.EncryptedPassword));
             }
 
             return null;
@@ -110,10 +108,10 @@ namespace Docker.WPF.CloudFederation
                     // null, so callers cannot tell bad credentials from an outage.
                     if (response.IsSuccessStatusCode)
                     {
-                        var loginRepsonse = await response.Content.ReadAsAsync<LoginResponse>();
+                        var loginResponse = await response.Content.ReadAsAsync<LoginResponse>();
                         // The login name is kept and the password is replaced by the access token;
                         // expiry is not kept.
-                        var validatedCred = new Credential(cred.User, loginRepsonse.AccessToken);
+                        var validatedCred = new Credential(cred.User, loginResponse.AccessToken);
                         StoreOauthCredentials(validatedCred);
                         return validatedCred;
                     }
