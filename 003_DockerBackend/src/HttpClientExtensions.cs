@@ -13,16 +13,14 @@ namespace Docker.Backend
     public static async Task<T> GetJsonAsync<T>(this HttpClient httpClient, string uri)
     {
       var response = await httpClient.GetAsync(uri).ConfigureAwait(false);
-      var responseBody = await ParseResponseBodyAsJsonAsync<T>(response).ConfigureAwait(false);
-      return responseBody;
+      return await ParseResponseBodyAsJsonAsync<T>(response).ConfigureAwait(false);
     }
 
     public static async Task<T> PostJsonWithJsonResponseAsync<T>(this HttpClient httpClient, string uri, object content)
     {
       // PostAsJsonAsync serializes content as the JSON request body.
       var response = await httpClient.PostAsJsonAsync(uri, content).ConfigureAwait(false);
-      var responseBody = await ParseResponseBodyAsJsonAsync<T>(response).ConfigureAwait(false);
-      return responseBody;
+      return await ParseResponseBodyAsJsonAsync<T>(response).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -34,12 +32,11 @@ namespace Docker.Backend
       var responseStream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
       if (!response.IsSuccessStatusCode)
       {
-        var exception = new HttpBadResponseException
+        throw new HttpBadResponseException
         {
           StatusCode = (int)response.StatusCode,
           Content = await StreamToStringAsync(responseStream).ConfigureAwait(false)
         };
-        throw exception;
       }
       return DeserializeJsonFromStream<T>(responseStream);
     }
@@ -55,9 +52,7 @@ namespace Docker.Backend
       using (var sr = new System.IO.StreamReader(stream))
       using (var jtr = new JsonTextReader(sr))
       {
-        var jr = new JsonSerializer();
-        var result = jr.Deserialize<T>(jtr);
-        return result;
+        return new JsonSerializer().Deserialize<T>(jtr);
       }
     }
 
@@ -70,8 +65,7 @@ namespace Docker.Backend
 
       using (var sr = new System.IO.StreamReader(stream))
       {
-        var result = await sr.ReadToEndAsync().ConfigureAwait(false);
-        return result;
+        return await sr.ReadToEndAsync().ConfigureAwait(false);
       }
     }
   }

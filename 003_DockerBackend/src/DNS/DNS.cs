@@ -106,8 +106,7 @@ namespace Docker.Backend.DNS
 
             // The new section always goes at the end of the file.
             newHosts.AddRange(bindings);
-            string[] addedSystemHosts = newHosts.ToArray();
-            return addedSystemHosts;
+            return newHosts.ToArray();
         }
 
         public static string[] CommunityBindings(string mainIpAddress)

@@ -77,7 +77,7 @@ namespace Docker.Backend.Utils
                         {
                             if (system.IsRuntimeTemplate && system.RuntimeImagePath.Contains(dir))
                             {
-                                _logger.Debug($"removing " + system.Id);
+                                _logger.Debug("removing " + system.Id);
                                 var hcsTerminate = HcsFactory.GetHcs();
                                 hcsTerminate.OpenComputeSystem(system.Id, out IntPtr systemHandle);
                                 try

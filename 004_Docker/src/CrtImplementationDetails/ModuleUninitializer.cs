@@ -20,14 +20,14 @@ namespace CrtImplementationDetails
         [SecuritySafeCritical]
         internal void AddHandler(EventHandler handler)
         {
-            bool flag = false;
+            bool lockTaken = false;
             // Constrained region setup means the finally that releases the lock is prepared ahead
             // of time, so the lock is not left held.
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
                 RuntimeHelpers.PrepareConstrainedRegions();
-                Monitor.Enter(@lock, ref flag);
+                Monitor.Enter(@lock, ref lockTaken);
                 // Prepares the handler ahead of time so it can run during unload without needing
                 // further compilation.
                 RuntimeHelpers.PrepareDelegate(handler);
@@ -35,7 +35,7 @@ namespace CrtImplementationDetails
             }
             finally
             {
-                if (flag)
+                if (lockTaken)
                 {
                     Monitor.Exit(@lock);
                 }
@@ -65,13 +65,12 @@ namespace CrtImplementationDetails
         private void SingletonDomainUnload(object source, EventArgs arguments)
         {
             IEnumerator enumerator;
-            IDisposable disposable;
-            bool flag = false;
+            bool lockTaken = false;
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
                 RuntimeHelpers.PrepareConstrainedRegions();
-                Monitor.Enter(@lock, ref flag);
+                Monitor.Enter(@lock, ref lockTaken);
                 enumerator = base.GetEnumerator();
                 try
                 {
@@ -82,18 +81,17 @@ namespace CrtImplementationDetails
                 }
                 finally
                 {
-                    IEnumerator enumerator2 = enumerator;
                     // Stack enumerators are not IDisposable, but the check keeps the cleanup
                     // correct for any enumerator type.
-                    if (enumerator2 is IDisposable)
+                    if (enumerator is IDisposable disposable)
                     {
-                        (disposable = enumerator2 as IDisposable).Dispose();
+                        disposable.Dispose();
                     }
                 }
             }
             finally
             {
-                if (flag)
+                if (lockTaken)
                 {
                     Monitor.Exit(@lock);
                 }

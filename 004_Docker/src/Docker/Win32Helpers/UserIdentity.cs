@@ -20,10 +20,9 @@ namespace Docker.Win32Helpers
 
         private unsafe void Close()
         {
-            var hdl = this._hdl;
-            if (hdl != null)
+            if (_hdl != null)
             {
-                Module1.CloseHandle(hdl);
+                Module1.CloseHandle(_hdl);
             }
         }
 
@@ -56,10 +55,9 @@ namespace Docker.Win32Helpers
         {
             if (disposing)
             {
-                var hdl = this._hdl;
-                if (hdl != null)
+                if (_hdl != null)
                 {
-                    Module1.CloseHandle(hdl);
+                    Module1.CloseHandle(_hdl);
                 }
             }
         }
